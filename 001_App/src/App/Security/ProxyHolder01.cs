@@ -1,0 +1,10 @@
+namespace App.Security
+{
+    internal sealed class ProxyHolder01
+    {
+        /// <summary>
+        /// On a sealed class, protected internal access is the same as internal.
+        /// </summary>
+        protected internal static readonly ProxyHolder01 Instance;
+    }
+}

@@ -1,0 +1,10 @@
+namespace App.Security
+{
+    internal sealed class ProxyHolder03
+    {
+        /// <summary>
+        /// There is no initializer; only this type's static constructor could assign it.
+        /// </summary>
+        internal static readonly ProxyHolder03 Default;
+    }
+}
