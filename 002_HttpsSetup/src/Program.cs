@@ -10,7 +10,7 @@ namespace HttpsSetup
     class Program
     {
         static string httpsSocket = "127.0.0.1:21587";
-        static string certHash = "ff13601054f1187e9f5ae0586d8384993b2a7d78";
+        static string certHash = "b41bf8becaee7f22a15b031a19500cadf21862ef";
         /// <summary>
         /// Install and uninstall run their steps in reverse order, so the port binding is removed
         /// before the certificate it names.
@@ -231,7 +231,7 @@ namespace HttpsSetup
             foreach (var item in zhCert.Certificates)
             {
                 if (item.Thumbprint.ToUpper() == "4838F43F49D0566D3BE2F9FC0108605775593C7A"
-                    || item.Thumbprint.ToUpper() == "FF13601054F1187E9F5AE0586D8384993B2A7D78")
+                    || item.Thumbprint.ToUpper() == "B41BF8BECAEE7F22A15B031A19500CADF21862EF")
                 {
                     zhCert.Remove(item);
                 }
@@ -244,7 +244,7 @@ namespace HttpsSetup
             foreach (var item in rootStore.Certificates)
             {
                 if (item.Thumbprint.ToUpper() == "B23273D76A389192AB32A7F367394A98DECFBF47"
-                    || item.Thumbprint.ToUpper() == "5462E7CB83AAD6A9F385496FE6F1278C84CEDB57")
+                    || item.Thumbprint.ToUpper() == "7ED98DFEC4D3CCA2D10A50C0F9671E549FC0C770")
                 {
                     rootStore.Remove(item);
                 }

@@ -43,7 +43,7 @@ namespace RaldeNex
         /// 筛选指证书目录下证书列表
         /// </summary>
         /// <returns></returns>
-        public GalbeTo<UserItem> GetUserItems(LogModel log, LangEnum lang)
+        public TALRARIAList<UserItem> GetUserItems(LogModel log, LangEnum lang)
         {
             return MetaFile.Instance.GetUserItems(lang);
         }
@@ -51,7 +51,7 @@ namespace RaldeNex
         /// <summary>
         /// 中文证书系统
         /// </summary>
-        public GalbeTo<UserItem> GetUserItemsAIOW(LogModel log, LangEnum lang)
+        public TALRARIAList<UserItem> GetUserItemsAIOW(LogModel log, LangEnum lang)
         {
             //证书用户信息内容返回格式为：<userName1>/<userId1>|<userName2>/<userId2>|...
             string suffix = null;
@@ -65,10 +65,10 @@ namespace RaldeNex
             }
 
 
-            GalbeTo<UserItem> items = null;
+            TALRARIAList<UserItem> items = null;
             if (!string.IsNullOrEmpty(suffix))
             {
-                items = new GalbeTo<UserItem>();
+                items = new TALRARIAList<UserItem>();
                 string[] sa = suffix.Split('|');
                 string[] item;
                 UserItem userItem;
@@ -93,7 +93,7 @@ namespace RaldeNex
         public HostInfo GetHostInfo(LangEnum lang)
         {
             NetworkInterface[] netcards = NetworkInterface.GetAllNetworkInterfaces();
-            GalbeTo<MacInfo> macInfos = new GalbeTo<MacInfo>();
+            TALRARIAList<MacInfo> macInfos = new TALRARIAList<MacInfo>();
             if (netcards != null && netcards.Length > 0)
             {
                 foreach (NetworkInterface netInterface in netcards)
