@@ -1,13 +1,19 @@
 // Replacement for the OpenSSL.NET library (ManagedOpenSsl): only the members that RaldeNex's CertFile
 // calls, doing the work with BouncyCastle.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Encodings;
 using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
+using Org.BouncyCastle.X509;
 
 namespace OpenSSL.Core
 {
@@ -59,46 +65,91 @@ namespace OpenSSL.X509
 {
     using OpenSSL.Core;
 
-    /// <summary>A PKCS#12 store opened with its password: the private key and the certificate that matches it.</summary>
+    /// <summary>
+    /// A PKCS#12 file opened with its password as PKCS12_parse does: the MAC is checked, every bag is
+    /// read (nested SafeContents too, bag attributes aside), and the certificate is the one whose
+    /// public key belongs to the private key.
+    /// </summary>
     public class PKCS12 : IDisposable
     {
-        private readonly AsymmetricKeyParameter key;
+        private AsymmetricKeyParameter key;
         private string password;
 
         public PKCS12(BIO bio, string password)
         {
-            Pkcs12Store store = new Pkcs12Store();
+            List<Org.BouncyCastle.X509.X509Certificate> certificates = new List<Org.BouncyCastle.X509.X509Certificate>();
             try
             {
-                store.Load(bio.Stream, password.ToCharArray());
+                byte[] data = bio.ReadBytes().Array;
+                Pfx pfx = Pfx.GetInstance(Asn1Object.FromByteArray(data));
+                // ConvertToDefiniteLength computes the MAC anew under the given password.
+                MacData mac = Pfx.GetInstance(Asn1Object.FromByteArray(Pkcs12Utilities.ConvertToDefiniteLength(data, password.ToCharArray()))).MacData;
+                if (pfx.MacData != null && !Arrays.AreEqual(mac.Mac.GetDigest(), pfx.MacData.Mac.GetDigest()))
+                {
+                    throw new OpenSslException("PKCS12 mac verify failure");
+                }
+                byte[] authSafe = Asn1OctetString.GetInstance(pfx.AuthSafe.Content).GetOctets();
+                foreach (ContentInfo info in AuthenticatedSafe.GetInstance(Asn1Object.FromByteArray(authSafe)).GetContentInfo())
+                {
+                    byte[] contents;
+                    if (info.ContentType.Equals(PkcsObjectIdentifiers.Data))
+                    {
+                        contents = Asn1OctetString.GetInstance(info.Content).GetOctets();
+                    }
+                    else
+                    {
+                        EncryptedData encrypted = EncryptedData.GetInstance(info.Content);
+                        AlgorithmIdentifier algorithm = encrypted.EncryptionAlgorithm;
+                        IBufferedCipher cipher = (IBufferedCipher)PbeUtilities.CreateEngine(algorithm.Algorithm.Id);
+                        cipher.Init(false, PbeUtilities.GenerateCipherParameters(algorithm.Algorithm, password.ToCharArray(), algorithm.Parameters));
+                        contents = cipher.DoFinal(encrypted.Content.GetOctets());
+                    }
+                    ReadBags(Asn1Sequence.GetInstance(Asn1Object.FromByteArray(contents)), password.ToCharArray(), certificates);
+                }
+            }
+            catch (OpenSslException)
+            {
+                throw;
             }
             catch (Exception e)
             {
                 throw new OpenSslException("PKCS12 parse error", e);
             }
-            this.password = password;
-            foreach (string alias in store.Aliases)
-            {
-                if (store.IsKeyEntry(alias))
-                {
-                    key = store.GetKey(alias).Key;
-                }
-            }
             if (key == null)
             {
                 throw new OpenSslException("PKCS12 holds no private key");
             }
-            // As PKCS12_parse: the certificate is the one whose public key belongs to the private key.
-            foreach (string alias in store.Aliases)
+            this.password = password;
+            foreach (Org.BouncyCastle.X509.X509Certificate certificate in certificates)
             {
-                X509CertificateEntry[] entries = store.IsKeyEntry(alias) ? store.GetCertificateChain(alias) : new[] { store.GetCertificate(alias) };
-                foreach (X509CertificateEntry entry in entries ?? new X509CertificateEntry[0])
+                RsaKeyParameters publicKey = certificate.GetPublicKey() as RsaKeyParameters;
+                if (publicKey != null && key is RsaKeyParameters && publicKey.Modulus.Equals(((RsaKeyParameters)key).Modulus))
                 {
-                    RsaKeyParameters publicKey = entry.Certificate.GetPublicKey() as RsaKeyParameters;
-                    if (publicKey != null && key is RsaKeyParameters && publicKey.Modulus.Equals(((RsaKeyParameters)key).Modulus))
-                    {
-                        Certificate = new X509Certificate(entry.Certificate, key);
-                    }
+                    Certificate = new X509Certificate(certificate, key);
+                }
+            }
+        }
+
+        private void ReadBags(Asn1Sequence bags, char[] password, List<Org.BouncyCastle.X509.X509Certificate> certificates)
+        {
+            foreach (Asn1Encodable item in bags)
+            {
+                SafeBag bag = SafeBag.GetInstance(item);
+                if (bag.BagID.Equals(PkcsObjectIdentifiers.Pkcs8ShroudedKeyBag))
+                {
+                    key = PrivateKeyFactory.CreateKey(PrivateKeyInfoFactory.CreatePrivateKeyInfo(password, EncryptedPrivateKeyInfo.GetInstance(bag.BagValue)));
+                }
+                else if (bag.BagID.Equals(PkcsObjectIdentifiers.KeyBag))
+                {
+                    key = PrivateKeyFactory.CreateKey(PrivateKeyInfo.GetInstance(bag.BagValue));
+                }
+                else if (bag.BagID.Equals(PkcsObjectIdentifiers.CertBag))
+                {
+                    certificates.Add(new X509CertificateParser().ReadCertificate(Asn1OctetString.GetInstance(CertBag.GetInstance(bag.BagValue).CertValue).GetOctets()));
+                }
+                else if (bag.BagID.Equals(PkcsObjectIdentifiers.SafeContentsBag))
+                {
+                    ReadBags(Asn1Sequence.GetInstance(bag.BagValue), password, certificates);
                 }
             }
         }

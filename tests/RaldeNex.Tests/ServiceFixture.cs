@@ -177,6 +177,18 @@ namespace RaldeNex.Tests
         public static byte[] MakePfx(bool sm2, string serialNumber, string cn, string password, bool gmHash)
         {
             AsymmetricCipherKeyPair pair;
+            X509Certificate certificate = MakeCertificate(sm2, serialNumber, cn, out pair);
+            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry(cn, new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(certificate) });
+            using (MemoryStream stream = new MemoryStream())
+            {
+                store.Save(stream, Hash(password, gmHash).ToCharArray(), new SecureRandom());
+                return stream.ToArray();
+            }
+        }
+
+        public static X509Certificate MakeCertificate(bool sm2, string serialNumber, string cn, out AsymmetricCipherKeyPair pair)
+        {
             if (sm2)
             {
                 ECKeyPairGenerator generator = new ECKeyPairGenerator("EC");
@@ -197,15 +209,7 @@ namespace RaldeNex.Tests
             certificateGenerator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
             certificateGenerator.SetNotAfter(DateTime.UtcNow.AddYears(1));
             certificateGenerator.SetPublicKey(pair.Public);
-            X509Certificate certificate = certificateGenerator.Generate(new Asn1SignatureFactory(sm2 ? "1.2.156.10197.1.501" : "SHA256WITHRSA", pair.Private));
-
-            Pkcs12Store store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry(cn, new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(certificate) });
-            using (MemoryStream stream = new MemoryStream())
-            {
-                store.Save(stream, Hash(password, gmHash).ToCharArray(), new SecureRandom());
-                return stream.ToArray();
-            }
+            return certificateGenerator.Generate(new Asn1SignatureFactory(sm2 ? "1.2.156.10197.1.501" : "SHA256WITHRSA", pair.Private));
         }
 
         public static string AuditLog()
