@@ -226,9 +226,9 @@ namespace HttpsSetup
         {
             X509Store zhCert = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             zhCert.Open(OpenFlags.ReadWrite);
-            // Removing while enumerating is allowed here because Certificates returns a snapshot
-            // collection, not the live store.
-            foreach (var item in zhCert.Certificates)
+            // Removing while enumerating needs a snapshot: on .NET Certificates is one, on Mono it
+            // is the live store, so a copy is enumerated.
+            foreach (var item in zhCert.Certificates.Cast<X509Certificate2>().ToList())
             {
                 if (item.Thumbprint.ToUpper() == "4838F43F49D0566D3BE2F9FC0108605775593C7A"
                     || item.Thumbprint.ToUpper() == "B41BF8BECAEE7F22A15B031A19500CADF21862EF")
@@ -241,7 +241,7 @@ namespace HttpsSetup
 
             X509Store rootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             rootStore.Open(OpenFlags.ReadWrite);
-            foreach (var item in rootStore.Certificates)
+            foreach (var item in rootStore.Certificates.Cast<X509Certificate2>().ToList())
             {
                 if (item.Thumbprint.ToUpper() == "B23273D76A389192AB32A7F367394A98DECFBF47"
                     || item.Thumbprint.ToUpper() == "7ED98DFEC4D3CCA2D10A50C0F9671E549FC0C770")
