@@ -36,6 +36,7 @@ namespace HttpsSetup
             catch (Exception ex)
             {
                 Log.WriteLog(ex.ToString());
+                Environment.ExitCode = 1;
             }
         }
         static bool Is64Op()
@@ -70,7 +71,7 @@ namespace HttpsSetup
         {
             if (!IsExit(root, subKey))
             {
-                root.CreateSubKey(subKey);
+                root.CreateSubKey(subKey).Close();
             }
 
             using (RegistryKey rkey = root.OpenSubKey(subKey, true))
@@ -85,7 +86,7 @@ namespace HttpsSetup
         {
             if (!IsExit(root, subKey))
             {
-                root.CreateSubKey(subKey);
+                root.CreateSubKey(subKey).Close();
             }
 
             using (RegistryKey rkey = root.OpenSubKey(subKey, true))
@@ -153,21 +154,21 @@ namespace HttpsSetup
                 string procName = "JServer";
                 int testCount = 0;
                 // Stops running "JServer" processes so the file is not locked, giving up after
-                // five kills; errors are logged and the loop tries again.
+                // five tries; errors are logged and count as a try.
                 while (true)
                 {
                     try
                     {
                         var procs = System.Diagnostics.Process.GetProcessesByName(procName);
-                        // testCount is checked before killing, so at most five kills happen, each
-                        // followed by a 500 ms wait.
+                        // testCount is checked and counted before killing, so at most five kills
+                        // happen, each followed by a 500 ms wait.
                         if (procs == null || procs.Length == 0 || testCount > 4)
                         {
                             break;
                         }
 
-                        procs[0].Kill();
                         testCount++;
+                        procs[0].Kill();
                         System.Threading.Thread.Sleep(500);
                     }
                     catch (Exception ex)
@@ -288,9 +289,12 @@ namespace HttpsSetup
             proc.StartInfo.RedirectStandardError = true;
             proc.StartInfo.CreateNoWindow = true;
             proc.Start();
-            // The tool is not awaited and its exit code is never read, so a failed unbind goes
+            // The tool is awaited, but its exit code is never read, so a failed unbind goes
             // unnoticed.
             proc.StandardInput.WriteLine("exit");
+            proc.StandardInput.Close();
+            proc.WaitForExit();
+            proc.Close();
         }
 
         static void BindPort()
@@ -326,8 +330,11 @@ namespace HttpsSetup
             proc.StartInfo.RedirectStandardError = true;
             proc.StartInfo.CreateNoWindow = true;
             proc.Start();
-            // Returns right after start, so AIOWInstall may run before the binding finishes.
+            // Waits for the tool, so the binding is in place before AIOWInstall runs.
             proc.StandardInput.WriteLine("exit");
+            proc.StandardInput.Close();
+            proc.WaitForExit();
+            proc.Close();
         }
 
         /// <summary>
