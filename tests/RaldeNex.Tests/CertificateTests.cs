@@ -10,9 +10,8 @@ using Org.BouncyCastle.Asn1.Oiw;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Encodings;
-using Org.BouncyCastle.Crypto.Engines;
 using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using RaldeNex.Model;
 using RaldeNex.Util;
@@ -205,6 +204,7 @@ namespace RaldeNex.Tests
             var locked = ServiceFixture.Post("Sign", "lang", "CN", "plainText", "x", "userId", userId, "passwd", Password);
             Assert.Equal((int)RetCode.OutOfRange, Code(locked));
             Assert.Equal("错误次数超限，请3分钟后再试", locked["retMsg"]);
+            Assert.Equal((int)RetCode.OutOfRange, Code(ServiceFixture.Post("ChangePassword", "userId", userId, "passwd", Password, "newPasswd", "secret2")));
             Assert.Contains("UserID=" + userId + " UserName=User" + userId + " ActionType=PSWDERR", ServiceFixture.AuditLog());
 
             var failures = (Dictionary<string, CertFileFailedPara>)typeof(CertFile).GetField("userFailedParaDic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
@@ -271,10 +271,10 @@ namespace RaldeNex.Tests
             Assert.Equal(0, Code(ServiceFixture.Post("ImportCert", "cert", Convert.ToBase64String(pfx), "userName", "Nested", "passwd", Password, "newPasswd", Password, "isGM", "false")));
 
             var signed = Data(ServiceFixture.Post("Sign", "plainText", "abc", "userId", "888888", "passwd", Password));
-            IAsymmetricBlockCipher rsa = new Pkcs1Encoding(new RsaEngine());
+            ISigner rsa = SignerUtilities.GetSigner("SHA1withRSA");
             rsa.Init(false, pair.Public);
-            byte[] signature = Convert.FromBase64String((string)signed["signText"]);
-            Assert.Equal(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("abc")), rsa.ProcessBlock(signature, 0, signature.Length));
+            rsa.BlockUpdate(Encoding.UTF8.GetBytes("abc"), 0, 3);
+            Assert.True(rsa.VerifySignature(Convert.FromBase64String((string)signed["signText"])));
             Assert.Equal(Convert.ToBase64String(certificate.GetEncoded()), signed["cert"]);
 
             Assert.Equal(0, Code(ServiceFixture.Post("ChangePassword", "userId", "888888", "passwd", Password, "newPasswd", "secret2")));

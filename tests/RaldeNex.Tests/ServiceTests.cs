@@ -22,6 +22,9 @@ namespace RaldeNex.Tests
             var adapters = ((IEnumerable)data["macInfos"]).Cast<Dictionary<string, object>>().Select(m => m["id"] + "|" + m["name"] + "|" + m["mac"]);
             var expected = NetworkInterface.GetAllNetworkInterfaces().Select(n => n.Id + "|" + n.Name + "|" + n.GetPhysicalAddress());
             Assert.Equal(expected, adapters);
+
+            var flagged = ServiceFixture.PostBody("GetHostInfo", "flag&lang=CN&lang=EN", "application/x-www-form-urlencoded");
+            Assert.Equal("Success", flagged["retMsg"]);
         }
 
         [Fact]

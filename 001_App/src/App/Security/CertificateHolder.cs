@@ -29,7 +29,7 @@ using Org.BouncyCastle.Security;
         private X509Certificate certificate; 
         private AsymmetricKeyParameter privateKey; 
         private static byte[] UserId = Encoding.UTF8.GetBytes("1234567812345678"); 
-        private static readonly string Sm2SignatureType = "sm2"; 
+        private static readonly string Sm2SignatureType = "SM3withSM2"; 
         public CertificateHolder(string path, string password) : 
                 this(new FileStream(path, FileMode.Open, FileAccess.Read), password) { 
             
@@ -40,13 +40,17 @@ using Org.BouncyCastle.Security;
         }
         /// <summary>
         /// Loads a PKCS#12 store and keeps the first alias that holds a key entry. Any further
-        /// entries are ignored. The stream is closed after a successful load, even when the caller
-        /// passed it in.
+        /// entries are ignored. The stream is closed after the load, even when it fails or the
+        /// caller passed it in.
         /// </summary>
         public CertificateHolder(Stream inStream, string password) {
             Pkcs12Store store = new Pkcs12Store(); 
-            store.Load(inStream, password.ToCharArray()); 
-            inStream.Close(); 
+            try {
+                store.Load(inStream, password.ToCharArray()); 
+            }
+            finally {
+                inStream.Close(); 
+            }
             IEnumerator aliases = store.Aliases.GetEnumerator(); 
             while (aliases.MoveNext()) {
                 string current = aliases.Current as string; 
@@ -80,8 +84,12 @@ using Org.BouncyCastle.Security;
         /// </summary>
         public CertificateHolder(Stream inStream) {
             X509CertificateParser parser = new X509CertificateParser(); 
-            this.certificate = parser.ReadCertificate(inStream); 
-            inStream.Close(); 
+            try {
+                this.certificate = parser.ReadCertificate(inStream); 
+            }
+            finally {
+                inStream.Close(); 
+            }
             this.privateKey = null; 
             this.alias = null; 
             
@@ -286,7 +294,7 @@ using Org.BouncyCastle.Security;
                 throw new ArgumentNullException("公钥不能为空"); 
                 
             }
-            if (data == null || signature.Length == 0) {
+            if (data == null || signature == null || signature.Length == 0) {
                 throw new ArgumentNullException("原始数据不能为空"); 
                 
             }

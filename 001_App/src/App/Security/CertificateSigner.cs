@@ -585,10 +585,14 @@ namespace App.Security
                 try
                 {
                     string passwordHash = HashPassword(password, _info.UseSm3);
-                    BIO input = new BIO(_file.ReadBytes());
-                    OpenSSL.X509.PKCS12 pkcs12 = new OpenSSL.X509.PKCS12(input, passwordHash);
-                    OpenSSL.X509.X509Certificate opensslCertificate = pkcs12.Certificate;
-                    signature = opensslCertificate.PrivateKey.GetRSA().PrivateEncrypt(hash, (OpenSSL.Crypto.RSA.Padding)BlobReader.ReadInt32(2564));
+                    using (BIO input = new BIO(_file.ReadBytes()))
+                    using (OpenSSL.X509.PKCS12 pkcs12 = new OpenSSL.X509.PKCS12(input, passwordHash))
+                    {
+                        OpenSSL.X509.X509Certificate opensslCertificate = pkcs12.Certificate;
+                        // PKCS#1: the SHA-1 digest goes inside a DigestInfo, as the formatter above does.
+                        byte[] digestInfo = new Org.BouncyCastle.Asn1.X509.DigestInfo(new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(Org.BouncyCastle.Asn1.Oiw.OiwObjectIdentifiers.IdSha1, Org.BouncyCastle.Asn1.DerNull.Instance), hash).GetDerEncoded();
+                        signature = opensslCertificate.PrivateKey.GetRSA().PrivateEncrypt(digestInfo, (OpenSSL.Crypto.RSA.Padding)BlobReader.ReadInt32(2564));
+                    }
                 }
                 catch (Exception ex)
                 {

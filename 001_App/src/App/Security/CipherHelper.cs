@@ -32,12 +32,16 @@ namespace App.Security
         /// </summary>
         /// <param name="key">DES-3 key</param>
         /// <param name="input">Source data</param>
-        /// <returns>Decrypted data, null if the padding is invalid.</returns>
+        /// <returns>Decrypted data, null if decryption fails or the padding is invalid.</returns>
         public byte[] DecryptWithPadding(byte[] key, byte[] input)
         {
             CheckParameters(key, input);
             byte[] decrypted = DecryptCore(key, input, BlobStringReader.ReadInternedString(5153));
             int length = (int)ByteArrayHelper.GetLength(decrypted);
+            if (length == 0)
+            {
+                return null;
+            }
             int padLength = decrypted[length - BlobReader.ReadInt32(3232)];
             if (padLength > BlobReader.ReadInt32(3236))
             {
@@ -75,13 +79,17 @@ namespace App.Security
         /// <param name="key">DES-3 key</param>
         /// <param name="iv">Initialization vector</param>
         /// <param name="input">Source data</param>
-        /// <returns>Decrypted data, null if the padding is invalid.</returns>
+        /// <returns>Decrypted data, null if decryption fails or the padding is invalid.</returns>
         public byte[] DecryptWithIv(byte[] key, byte[] iv, byte[] input)
         {
             CheckParameters(key, input);
             CheckIv(iv);
             byte[] decrypted = DecryptWithIvCore(key, iv, input, BlobStringReader.ReadInternedString(5229));
             int length = (int)ByteArrayHelper.GetLength(decrypted);
+            if (length == 0)
+            {
+                return null;
+            }
             int padLength = decrypted[length - BlobReader.ReadInt32(3256)];
             if (padLength > BlobReader.ReadInt32(3260))
             {
@@ -119,13 +127,17 @@ namespace App.Security
         /// <param name="key">DES-3 key</param>
         /// <param name="iv">Initialization vector</param>
         /// <param name="input">Source data</param>
-        /// <returns>Decrypted data, null if the padding is invalid.</returns>
+        /// <returns>Decrypted data, null if decryption fails or the padding is invalid.</returns>
         public byte[] DecryptWithIvAlternate(byte[] key, byte[] iv, byte[] input)
         {
             CheckParameters(key, input);
             CheckIv(iv);
             byte[] decrypted = DecryptWithIvCore(key, iv, input, BlobStringReader.ReadInternedString(5305));
             int length = (int)ByteArrayHelper.GetLength(decrypted);
+            if (length == 0)
+            {
+                return null;
+            }
             int padLength = decrypted[length - BlobReader.ReadInt32(3280)];
             if (padLength > BlobReader.ReadInt32(3284))
             {
@@ -163,13 +175,17 @@ namespace App.Security
         /// <param name="key">DES-3 key</param>
         /// <param name="iv">Initialization vector</param>
         /// <param name="input">Source data</param>
-        /// <returns>Decrypted data, null if the padding is invalid.</returns>
+        /// <returns>Decrypted data, null if decryption fails or the padding is invalid.</returns>
         public byte[] DecryptWithIvSecondary(byte[] key, byte[] iv, byte[] input)
         {
             CheckParameters(key, input);
             CheckIv(iv);
             byte[] decrypted = DecryptWithIvCore(key, iv, input, BlobStringReader.ReadInternedString(5381));
             int length = (int)ByteArrayHelper.GetLength(decrypted);
+            if (length == 0)
+            {
+                return null;
+            }
             int padLength = decrypted[length - BlobReader.ReadInt32(3304)];
             if (padLength > BlobReader.ReadInt32(3308))
             {

@@ -34,13 +34,17 @@ namespace App.Security
 				{
 					// The medium-security store is opened into the high-security folder before the
 					// medium-security folder is touched, so a failure here leaves the old data in
-					// place.
+					// place, and the store keeps using it.
 					this.imageFile = mediumSsCManager.Open(highSecureDir, AppPaths.LoadKeyBytes(BlobReader.ReadInt32(3192) != 0));
 					InstanceHolder108.Invoke(mediumSecureDir);
 				}
 				catch (Exception exception)
 				{
 					SecureFileWriter.WriteProtectedFile(Drift.Call(exception));
+					if (this.imageFile == null)
+					{
+						this.imageFile = new ImageFile(mediumSecureDir, AppPaths.LoadKeyBytes(BlobReader.ReadInt32(3188) != 0));
+					}
 				}
 			}
 		}

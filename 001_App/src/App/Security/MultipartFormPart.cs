@@ -19,7 +19,7 @@ namespace App.Security
         /// <summary>
         /// 构造函数
         /// </summary>
-        public MultipartFormPart(string name, string fileName, Stream data) : this(name, fileName, data, "Content Type", "Content-Disposition")
+        public MultipartFormPart(string name, string fileName, Stream data) : this(name, fileName, data, "text/plain", "form-data")
         {
         }
         /// <summary>

@@ -152,7 +152,7 @@ namespace App.Security
                 retryCount = retryCount + 1;
                 if (retryCount <= 100)
                 {
-                    TimeSpan ts = new System.TimeSpan(0, 0, retryCount * 200000);
+                    TimeSpan ts = new System.TimeSpan(retryCount * 200000L);
                     Thread.Sleep(ts);
                     ListenLoop();
                 }
@@ -186,7 +186,18 @@ namespace App.Security
         private void OnRequestReceived(IAsyncResult result)
         {
             HttpListener listerner = (HttpListener)result.AsyncState;
-            HttpListenerContext context = listerner.EndGetContext(result);
+            HttpListenerContext context;
+            try
+            {
+                context = listerner.EndGetContext(result);
+            }
+            catch (Exception ex)
+            {
+                // Stop ends a pending BeginGetContext with an exception, which must not leave this
+                // thread-pool callback.
+                SecureFileWriter.WriteProtectedFile(ex.Message);
+                return;
+            }
             SignedMessageBase message = null;
             string contentType = BlobStringReader.ReadInternedString(7436);
             ProtectionError output = null;

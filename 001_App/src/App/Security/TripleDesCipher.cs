@@ -61,9 +61,11 @@ namespace App.Security
                 return null;
             }
             // A new encryptor is created on every call, so no transform state carries over between
-            // calls.
-            ICryptoTransform transform = InstanceHolder137.Call(tripleDes);
-            return InstanceHolder023.Call(transform, a, BlobReader.ReadInt32(3992), (int)ByteArrayHelper.GetLength(a));
+            // calls; it is disposed once used.
+            using (ICryptoTransform transform = InstanceHolder137.Call(tripleDes))
+            {
+                return InstanceHolder023.Call(transform, a, BlobReader.ReadInt32(3992), (int)ByteArrayHelper.GetLength(a));
+            }
         }
         /// <summary>
         /// 3des解密.
@@ -86,8 +88,10 @@ namespace App.Security
         {
             // There is no empty-input guard here; a null array throws NullReferenceException when
             // its length is read.
-            ICryptoTransform transform = Yarrow.Call(tripleDes);
-            return InstanceHolder023.Call(transform, a, BlobReader.ReadInt32(3996), (int)ByteArrayHelper.GetLength(a));
+            using (ICryptoTransform transform = Yarrow.Call(tripleDes))
+            {
+                return InstanceHolder023.Call(transform, a, BlobReader.ReadInt32(3996), (int)ByteArrayHelper.GetLength(a));
+            }
         }
     }
 }

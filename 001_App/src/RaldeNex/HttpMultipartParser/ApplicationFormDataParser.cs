@@ -36,8 +36,8 @@ namespace RaldeNex.HttpMultipartParser
             {
                 if (!string.IsNullOrEmpty(item))
                 {
-                    itemArray = item.Split('=');
-                    Parameters.Add(HttpUtility.UrlDecode(itemArray[0]), HttpUtility.UrlDecode(itemArray[1]));
+                    itemArray = item.Split(new char[] { '=' }, 2);
+                    Parameters[HttpUtility.UrlDecode(itemArray[0])] = itemArray.Length > 1 ? HttpUtility.UrlDecode(itemArray[1]) : string.Empty;
                 }
             }
         }

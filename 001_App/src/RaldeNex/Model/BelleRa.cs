@@ -45,14 +45,20 @@ namespace RaldeNex.Model
         }
         /// <summary>
         /// Loads a PKCS#12 store and keeps only the first alias that holds a private key. The
-        /// stream is closed here, so callers must not reuse it.
+        /// stream is closed here, even when loading fails, so callers must not reuse it.
         /// </summary>
         public BelleRa(Stream certStream, string passwd)
         {
             Pkcs12Store store = new Pkcs12Store();
 
-            store.Load(certStream, passwd.ToCharArray());
-            certStream.Close();
+            try
+            {
+                store.Load(certStream, passwd.ToCharArray());
+            }
+            finally
+            {
+                certStream.Close();
+            }
 
             foreach (object entry in store.Aliases)
             {
@@ -88,9 +94,14 @@ namespace RaldeNex.Model
         public BelleRa(Stream certStream)
         {
             var par = new X509CertificateParser();
-            certificate = par.ReadCertificate(certStream);
-
-            certStream.Close();
+            try
+            {
+                certificate = par.ReadCertificate(certStream);
+            }
+            finally
+            {
+                certStream.Close();
+            }
 
             priKey = null;
             alias = null;
@@ -300,7 +311,7 @@ namespace RaldeNex.Model
                 throw new Exception("No public key");
             }
 
-            if (data == null|| signData.Length == 0)
+            if (data == null|| signData == null || signData.Length == 0)
             {
                 throw new Exception("Argument data error");
             }

@@ -1,5 +1,8 @@
 using OpenSSL.Core;
 using OpenSSL.X509;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Oiw;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Security;
 using System;
@@ -169,6 +172,7 @@ namespace RaldeNex.Model
                 IsGM = isGM,
                 IsAIOW = false
             };
+            if (cert == null || cert.Length == 0) throw new ViewException(RetCode.InnerError, lang);
             log.UserID = userID;
             log.UserName = userName;
             log.LoginNotes = "{" + string.Format("\"fileName\":\"{0}\",\"isGMCer\":{1}", certFileName, isGMCer ? "true" : "false") + "}";
@@ -221,8 +225,8 @@ namespace RaldeNex.Model
         private static byte[] ModPasswordOpenSSL(byte[] pfxBytes, string passwd, string newPasswd, bool isGM, LangEnum lang) {
             string oldPsWd = EncryptPassword(passwd, isGM);//MD5 RSA
             string newPsWd = EncryptPassword(newPasswd, isGM);
-            var bio = new BIO(pfxBytes);
             byte[] newPfxBytes = null;
+            using (var bio = new BIO(pfxBytes))
             using (var pkcs12 = new PKCS12(bio, oldPsWd)) {
                 try {
                     pkcs12.NewPass(oldPsWd, newPsWd);
@@ -453,6 +457,7 @@ namespace RaldeNex.Model
         /// </summary>
         internal void ModPassword(string passwd, string newPasswd, LogModel log, LangEnum lang) {
             CheckModPassword(passwd, newPasswd, log, lang);
+            if (!CheckPwdPermit(UserId)) throw new ViewException(RetCode.OutOfRange, lang);
             //修改文件
             byte[] newCert = null;
             try {
@@ -506,10 +511,13 @@ namespace RaldeNex.Model
             else {
                 try {
                     string psw = EncryptPassword(passwd, user.IsGM);
-                    BIO bio = new BIO(file.ReadFile());
-                    PKCS12 p12 = new PKCS12(bio, psw);
-                    OpenSSL.X509.X509Certificate c = p12.Certificate;
-                    signBytes = c.PrivateKey.GetRSA().PrivateEncrypt(hashedBytes, OpenSSL.Crypto.RSA.Padding.PKCS1);
+                    using (BIO bio = new BIO(file.ReadFile()))
+                    using (PKCS12 p12 = new PKCS12(bio, psw)) {
+                        OpenSSL.X509.X509Certificate c = p12.Certificate;
+                        //PKCS#1签名：SHA1摘要放在DigestInfo中，与上面的RSAPKCS1SignatureFormatter相同
+                        byte[] digestInfo = new DigestInfo(new AlgorithmIdentifier(OiwObjectIdentifiers.IdSha1, DerNull.Instance), hashedBytes).GetDerEncoded();
+                        signBytes = c.PrivateKey.GetRSA().PrivateEncrypt(digestInfo, OpenSSL.Crypto.RSA.Padding.PKCS1);
+                    }
                 }
                 catch (Exception e2) {
                     Log.WriteLog(msg1);

@@ -30,7 +30,8 @@ namespace RaldeNex.Model
             string sm4CryFilePath = SystemConfig.GetFilePathByName("1da4fd75-fc8c-41b7-b80a-0c34ac797804.dat");
 
             // If the SM4 file exists but cannot be opened, the 3DES file is used instead and the
-            // SM4 file is deleted.
+            // SM4 file is deleted; without a 3DES file the SM4 file is the only copy and the error
+            // is thrown.
             if (File.Exists(sm4CryFilePath)) //SM4密钥
             {
                 try
@@ -39,6 +40,8 @@ namespace RaldeNex.Model
                 }
                 catch
                 {
+                    if (!File.Exists(sm4SyxtemCryFilePath))
+                        throw;
                     file = new GarlaVia(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
                     File.Delete(sm4CryFilePath);
                 }
@@ -46,7 +49,7 @@ namespace RaldeNex.Model
             else//3des密钥
             {
                 // Without an SM4 file, the 3DES file is converted to SM4 and then deleted. If
-                // conversion fails, the error is only logged and file may stay null.
+                // conversion fails, the error is logged and the 3DES file, still in place, is used.
                 var syscryFile = new GarlaVia(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
                 try
                 {
@@ -56,6 +59,8 @@ namespace RaldeNex.Model
                 catch(System.Exception e)
                 {
                     Log.WriteLog(e.ToString());
+                    if (file == null)
+                        file = new GarlaVia(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
                 }
             }
         }

@@ -1,3 +1,4 @@
+using System.Web;
 using RaldeNex.Util;
 
 namespace RaldeNex.Model
@@ -69,7 +70,7 @@ namespace RaldeNex.Model
 
         public string ToJson()
         {
-            string jItems = "{"+string.Format("\"retCode\":{0},\"retMsg\":\"{1}\",\"data\":{2},\"version\":\"{3}\"",RetCode,RetMsg,RetData,SystemConfig.ClientVersion) + "}";
+            string jItems = "{"+string.Format("\"retCode\":{0},\"retMsg\":\"{1}\",\"data\":{2},\"version\":\"{3}\"",RetCode,HttpUtility.JavaScriptStringEncode(RetMsg),RetData,SystemConfig.ClientVersion) + "}";
             return jItems;
         }
 

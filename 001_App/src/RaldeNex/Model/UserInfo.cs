@@ -1,4 +1,5 @@
 using System;
+using System.Web;
 using RaldeNex.Util;
 
 namespace RaldeNex.Model
@@ -21,12 +22,12 @@ namespace RaldeNex.Model
         }
 
         /// <summary>
-        /// Values are inserted without escaping, so a quote in UserID or Name ends up inside the
-        /// JSON text as it is.
+        /// UserID and Name are escaped as JSON strings, so a quote or backslash in them stays inside
+        /// the value.
         /// </summary>
         public virtual string ToJson()
         {
-            return "{" + string.Format("\"userId\":\"{0}\",\"name\":\"{1}\",\"isAIOW\":{2}", UserID, Name,IsAIOW.ToString().ToLower()) + "}";
+            return "{" + string.Format("\"userId\":\"{0}\",\"name\":\"{1}\",\"isAIOW\":{2}", HttpUtility.JavaScriptStringEncode(UserID), HttpUtility.JavaScriptStringEncode(Name),IsAIOW.ToString().ToLower()) + "}";
         }
     }
 
@@ -195,7 +196,7 @@ namespace RaldeNex.Model
 
         public override string ToJson()
         {
-            return "{" + string.Format("\"userId\":\"{0}\",\"name\":\"{1}\",\"plainText\":\"{2}\",\"signText\":\"{3}\",\"cert\":\"{4}\",\"isGMCer\":{5}", this.UserID, this.Name, this.PlainText, this.SignText,this.Cert,this.IsGMCer?"true":"false") + "}";
+            return "{" + string.Format("\"userId\":\"{0}\",\"name\":\"{1}\",\"plainText\":\"{2}\",\"signText\":\"{3}\",\"cert\":\"{4}\",\"isGMCer\":{5}", HttpUtility.JavaScriptStringEncode(this.UserID), HttpUtility.JavaScriptStringEncode(this.Name), this.PlainText, this.SignText,this.Cert,this.IsGMCer?"true":"false") + "}";
         }     
     }
 
@@ -207,7 +208,7 @@ namespace RaldeNex.Model
         }
         public override string ToJson()
         {
-            return "{" + string.Format("\"userId\":\"{0}\",\"name\":\"{1}\",\"pfx\":\"{2}\"", UserID, Name, Pfx) + "}";
+            return "{" + string.Format("\"userId\":\"{0}\",\"name\":\"{1}\",\"pfx\":\"{2}\"", HttpUtility.JavaScriptStringEncode(UserID), HttpUtility.JavaScriptStringEncode(Name), Pfx) + "}";
         }
     }
 }

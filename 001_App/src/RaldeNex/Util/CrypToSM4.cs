@@ -115,7 +115,8 @@ namespace RaldeNex.Util
         public string Encrypt(string input)
         {
             byte[] bInput = Encoding.GetBytes(input);
-            return Convert.ToBase64String(Encrypt(bInput));
+            byte[] output = Encrypt(bInput);
+            return output == null ? null : Convert.ToBase64String(output);
         }
 
         /// <summary>
@@ -140,7 +141,8 @@ namespace RaldeNex.Util
         public string Decrypt(string input)
         {
             byte[] bInput = Convert.FromBase64String(input);
-            return Encoding.GetString(Decrypt(bInput));
+            byte[] output = Decrypt(bInput);
+            return output == null ? null : Encoding.GetString(output);
         }
 
         /// <summary>

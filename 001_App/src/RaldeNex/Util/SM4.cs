@@ -35,9 +35,13 @@ namespace RaldeNex.Util
             CheckKeyAndInput(key, input);
 
             byte[] o = Decrypt_NoIV(key, input, "SM4/ECB/NoPadding");
+            if (o == null)
+            {
+                return null;
+            }
             int len = o.Length;
             int pad = o[len - 1];
-            if (pad > 16)
+            if (pad == 0 || pad > 16)
             {
                 return null;
             }
@@ -80,9 +84,13 @@ namespace RaldeNex.Util
             CheckIV(iv);
 
             byte[] o = DecryptWithIV(key, iv, input, "SM4/CBC/NoPadding");
+            if (o == null)
+            {
+                return null;
+            }
             int len = o.Length;
             int pad = o[len - 1];
-            if (pad > 16)
+            if (pad == 0 || pad > 16)
             {
                 return null;
             }
@@ -125,9 +133,13 @@ namespace RaldeNex.Util
             CheckIV(iv);
 
             byte[] o = DecryptWithIV(key, iv, input, "SM4/CFB/NoPadding");
+            if (o == null)
+            {
+                return null;
+            }
             int len = o.Length;
             int pad = o[len - 1];
-            if (pad > 16)
+            if (pad == 0 || pad > 16)
             {
                 return null;
             }
@@ -170,9 +182,13 @@ namespace RaldeNex.Util
             CheckIV(iv);
 
             byte[] o = DecryptWithIV(key, iv, input, "SM4/OFB/NoPadding");
+            if (o == null)
+            {
+                return null;
+            }
             int len = o.Length;
             int pad = o[len - 1];
-            if (pad > 16)
+            if (pad == 0 || pad > 16)
             {
                 return null;
             }
