@@ -58,7 +58,7 @@ namespace RaldeNex.Tests
             var data = Data(ServiceFixture.Post("SignAIOW", "plainText", "pay", "userId", "200011", "userName", "Sun Qi", "passwd", Password));
 
             Assert.Equal("200011", data["userId"]);
-            Assert.True(new BelleRa(Convert.FromBase64String((string)data["cert"])).Verify(Encoding.UTF8.GetBytes("pay"), Convert.FromBase64String((string)data["signText"])));
+            Assert.True(new BCX509Certificate(Convert.FromBase64String((string)data["cert"])).Verify(Encoding.UTF8.GetBytes("pay"), Convert.FromBase64String((string)data["signText"])));
             Assert.Contains("UserID=200011 UserName=Sun Qi ActionType=IMPTAIOWCER", ServiceFixture.AuditLog());
             Assert.Equal((int)RetCode.UserExistsError, ServiceFixture.Post("SignAIOW", "plainText", "pay", "userId", "200011", "userName", "Sun Qi", "passwd", Password)["retCode"]);
         }
@@ -72,7 +72,7 @@ namespace RaldeNex.Tests
 
             byte[] signed = Convert.FromBase64String((string)data["plainText"]);
             Assert.Equal(11, signed.Length);
-            Assert.True(new BelleRa(Convert.FromBase64String((string)data["cert"])).Verify(signed, Convert.FromBase64String((string)data["signText"])));
+            Assert.True(new BCX509Certificate(Convert.FromBase64String((string)data["cert"])).Verify(signed, Convert.FromBase64String((string)data["signText"])));
         }
 
         [Fact]
@@ -83,8 +83,8 @@ namespace RaldeNex.Tests
             var data = Data(ServiceFixture.Post("ExportCertAIOW", "userId", "200031", "userName", "Wu Jiu", "passwd", Password, "isGM", "false"));
 
             Assert.Equal("Wu Jiu", data["name"]);
-            BelleRa cert = new BelleRa(Convert.FromBase64String((string)data["pfx"]), ServiceFixture.Hash(Password, false));
-            Assert.Equal("20003100", cert.GetNameInfo(BelleRa.BCX509NameType.SERIALNUMBER, false));
+            BCX509Certificate cert = new BCX509Certificate(Convert.FromBase64String((string)data["pfx"]), ServiceFixture.Hash(Password, false));
+            Assert.Equal("20003100", cert.GetNameInfo(BCX509Certificate.BCX509NameType.SERIALNUMBER, false));
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace RaldeNex.Tests
             Assert.Equal(CrypToSM4.SM4KeyLength, Convert.FromBase64String(user.Key).Length);
             byte[] stored = File.ReadAllBytes(user.CertFilePath);
             Assert.ThrowsAny<Exception>(() => new Pkcs12Store(new MemoryStream(stored), ServiceFixture.Hash(Password, true).ToCharArray()));
-            Assert.NotNull(new BelleRa(new CrypToSM4(Convert.FromBase64String(user.Key)).Decrypt(stored), ServiceFixture.Hash(Password, true)));
+            Assert.NotNull(new BCX509Certificate(new CrypToSM4(Convert.FromBase64String(user.Key)).Decrypt(stored), ServiceFixture.Hash(Password, true)));
             Assert.Contains("UserID=" + userId + " UserName=User" + userId + " ActionType= LoginNotes={\"fileName\":\"" + user.CertFileName + "\",\"isGMCer\":true}", ServiceFixture.AuditLog());
         }
 
@@ -85,7 +85,7 @@ namespace RaldeNex.Tests
             Assert.Equal(userId, data["userId"]);
             Assert.Equal(Convert.ToBase64String(Encoding.UTF8.GetBytes("转账 100")), data["plainText"]);
             Assert.Equal(sm2, data["isGMCer"]);
-            BelleRa cert = new BelleRa(Convert.FromBase64String((string)data["cert"]));
+            BCX509Certificate cert = new BCX509Certificate(Convert.FromBase64String((string)data["cert"]));
             byte[] signature = Convert.FromBase64String((string)data["signText"]);
             if (sm2)
             {
@@ -107,7 +107,7 @@ namespace RaldeNex.Tests
             long ticks = BitConverter.ToInt64(signed, 5);
             Assert.InRange(ticks, before, DateTime.Now.Ticks);
             Assert.Equal(13, signed.Length);
-            Assert.True(new BelleRa(Convert.FromBase64String((string)data["cert"])).Verify(signed, Convert.FromBase64String((string)data["signText"])));
+            Assert.True(new BCX509Certificate(Convert.FromBase64String((string)data["cert"])).Verify(signed, Convert.FromBase64String((string)data["signText"])));
         }
 
         [Fact]
@@ -132,8 +132,8 @@ namespace RaldeNex.Tests
 
             Assert.Equal(userId, gm["userId"]);
             Assert.Equal("User" + userId, gm["name"]);
-            Assert.NotNull(new BelleRa(Convert.FromBase64String((string)gm["pfx"]), ServiceFixture.Hash(Password, true)));
-            Assert.NotNull(new BelleRa(Convert.FromBase64String((string)md5["pfx"]), ServiceFixture.Hash(Password, false)));
+            Assert.NotNull(new BCX509Certificate(Convert.FromBase64String((string)gm["pfx"]), ServiceFixture.Hash(Password, true)));
+            Assert.NotNull(new BCX509Certificate(Convert.FromBase64String((string)md5["pfx"]), ServiceFixture.Hash(Password, false)));
             Assert.Contains("UserID=" + userId + " UserName=User" + userId + " ActionType=EXPTCER", ServiceFixture.AuditLog());
         }
 
@@ -246,7 +246,7 @@ namespace RaldeNex.Tests
             UserInfo user = MetaFile.Instance.GetUserInfoByUserId(ServiceFixture.LegacyUserId, LangEnum.EN);
             byte[] key = Convert.FromBase64String(user.Key);
             Assert.Equal(CrypToSM4.SM4KeyLength, key.Length);
-            Assert.NotNull(new BelleRa(new CrypToSM4(key).Decrypt(File.ReadAllBytes(user.CertFilePath)), ServiceFixture.Hash(ServiceFixture.LegacyPassword, false)));
+            Assert.NotNull(new BCX509Certificate(new CrypToSM4(key).Decrypt(File.ReadAllBytes(user.CertFilePath)), ServiceFixture.Hash(ServiceFixture.LegacyPassword, false)));
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace RaldeNex.Tests
 
             Assert.Equal(0, Code(ServiceFixture.Post("ChangePassword", "userId", "888888", "passwd", Password, "newPasswd", "secret2")));
             var resigned = Data(ServiceFixture.Post("Sign", "plainText", "abc", "userId", "888888", "passwd", "secret2"));
-            Assert.True(new BelleRa(certificate.GetEncoded()).Verify(Encoding.UTF8.GetBytes("abc"), Convert.FromBase64String((string)resigned["signText"])));
+            Assert.True(new BCX509Certificate(certificate.GetEncoded()).Verify(Encoding.UTF8.GetBytes("abc"), Convert.FromBase64String((string)resigned["signText"])));
             Assert.Equal((int)RetCode.PasswordError, Code(ServiceFixture.Post("CheckPassword", "userId", "888888", "passwd", Password)));
         }
     }

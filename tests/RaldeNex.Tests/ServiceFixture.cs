@@ -79,9 +79,9 @@ namespace RaldeNex.Tests
         private static void WriteLegacyStore()
         {
             byte[] userKey = new SecureRandom().GenerateSeed(24);
-            new GarlaVia(SystemConfig.GetFilePathByName("legacy.dat"), userKey).WriteFile(MakePfx(false, LegacyUserId + "01", "Legacy", LegacyPassword, false), false);
+            new CryptFile(SystemConfig.GetFilePathByName("legacy.dat"), userKey).WriteFile(MakePfx(false, LegacyUserId + "01", "Legacy", LegacyPassword, false), false);
             string record = LegacyUserId + "|Legacy|legacy.dat|" + Convert.ToBase64String(userKey) + "\n";
-            new GarlaVia(SystemConfig.GetFilePathByName("1da4fd75-fc8c-41b7-b80a-0c34ac797803.dat"), SystemConfig.GetGlobalKey(false)).WriteFile(Encoding.UTF8.GetBytes(record), false);
+            new CryptFile(SystemConfig.GetFilePathByName("1da4fd75-fc8c-41b7-b80a-0c34ac797803.dat"), SystemConfig.GetGlobalKey(false)).WriteFile(Encoding.UTF8.GetBytes(record), false);
         }
 
         public void StartAudit()

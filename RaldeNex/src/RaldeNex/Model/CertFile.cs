@@ -25,7 +25,7 @@ namespace RaldeNex.Model
 
         private UserInfo user;
 
-        private GarlaVia file;
+        private CryptFile file;
 
         private static bool FPDicIncludUser(string userId) {
             bool contained = false;
@@ -73,7 +73,7 @@ namespace RaldeNex.Model
             log.ActionType = SystemConfig.Action_Type_CHECKPW;
             log.LoginNotes = "";
             log.Log();
-            BelleRa cer = null;
+            BCX509Certificate cer = null;
             try {
                 cer = CheckPfxPasswdBC(cert, passwd, isGM, lang);
             }
@@ -87,7 +87,7 @@ namespace RaldeNex.Model
             }
         }
 
-        private static bool TryInBCOnly(BelleRa cert, Exception e) {
+        private static bool TryInBCOnly(BCX509Certificate cert, Exception e) {
             return (e != null && e is ViewException && (e as ViewException).RetCode == RetCode.PasswordError) || (cert != null && cert.IsGMCert);
         }
 
@@ -100,15 +100,15 @@ namespace RaldeNex.Model
         /// <param name="newPasswd">新密码</param>
         /// <param name="isGM">是否是国密</param>
         internal static void ImportCert(byte[] cert, string passwd, string newPasswd, string username, bool isGM, LogModel log, LangEnum lang, bool checkUserItem = false) {
-            BelleRa cer = null;
+            BCX509Certificate cer = null;
             try {
                 cer = CheckPfxPasswdBC(cert, passwd, isGM, lang);
                 //取用户名、编号
-                string id = cer.GetNameInfo(BelleRa.BCX509NameType.SERIALNUMBER, false);
+                string id = cer.GetNameInfo(BCX509Certificate.BCX509NameType.SERIALNUMBER, false);
                 if (string.IsNullOrEmpty(id) || id.Length < 6)
                     throw new ViewException(RetCode.CertValidError2, lang);
                 string userID = id.Substring(0, 6);
-                string userName = cer.GetNameInfo(BelleRa.BCX509NameType.CN, false);
+                string userName = cer.GetNameInfo(BCX509Certificate.BCX509NameType.CN, false);
                 //检查用户信息是否符合要求
                 CheckCerAtt(userName, username, checkUserItem, passwd, newPasswd, lang);
                 //修改密码
@@ -177,7 +177,7 @@ namespace RaldeNex.Model
             log.UserName = userName;
             log.LoginNotes = "{" + string.Format("\"fileName\":\"{0}\",\"isGMCer\":{1}", certFileName, isGMCer ? "true" : "false") + "}";
             if (!log.Log()) throw new ViewException(RetCode.NetworkError, lang);
-            GarlaVia tempFile = new GarlaVia(info.CertFilePath, keyBytes);
+            CryptFile tempFile = new CryptFile(info.CertFilePath, keyBytes);
             tempFile.WriteFile(cert, false);
             metaFile.AddUserInfo(info, lang);
         }
@@ -188,7 +188,7 @@ namespace RaldeNex.Model
         /// </summary>
         internal static void DeleteCert(string userId, string passwd, LogModel log, LangEnum lang, bool checkPasswd = true) {
             if (checkPasswd) {
-                BelleRa cer=null;
+                BCX509Certificate cer=null;
                 CertFile certFile = new CertFile(userId, lang);
                 byte[] cert;
                 try {
@@ -250,10 +250,10 @@ namespace RaldeNex.Model
         private static byte[] ModPassword(byte[] pfxBytes, string passwd, string newPasswd, bool isGM, LangEnum lang) {
 
             byte[] newPfxBytes = null;
-            BelleRa cer = null;
+            BCX509Certificate cer = null;
             bool tryTD = false;
             try {
-                cer = new BelleRa(pfxBytes, EncryptPassword(passwd, isGM));
+                cer = new BCX509Certificate(pfxBytes, EncryptPassword(passwd, isGM));
                 newPfxBytes = cer.Export(EncryptPassword(newPasswd, isGM));
             }
             catch (Exception e) {
@@ -276,11 +276,11 @@ namespace RaldeNex.Model
             return newPfxBytes;
         }
 
-        private static BelleRa CheckPfxPasswdBC(byte[] pfxBytes, string passwd, bool isGM, LangEnum lang) {
+        private static BCX509Certificate CheckPfxPasswdBC(byte[] pfxBytes, string passwd, bool isGM, LangEnum lang) {
             if (string.IsNullOrEmpty(passwd)) throw new ViewException(RetCode.PasswordNullError, lang);
             if (pfxBytes != null && pfxBytes.Length > 0) {
                 try {
-                    BelleRa cer = new BelleRa(pfxBytes, EncryptPassword(passwd, isGM));
+                    BCX509Certificate cer = new BCX509Certificate(pfxBytes, EncryptPassword(passwd, isGM));
                     return cer;
                 }
                 catch (IOException ioex) {
@@ -351,7 +351,7 @@ namespace RaldeNex.Model
             }
             if (File.Exists(path)) {
                 byte[] keyBytes = System.Convert.FromBase64String(user.Key);
-                file = new GarlaVia(path, keyBytes);
+                file = new CryptFile(path, keyBytes);
                 if (keyBytes.Length != CrypToSM4.SM4KeyLength) {
                     CertFileCrypToGM(lang);
                 }
@@ -388,7 +388,7 @@ namespace RaldeNex.Model
             if (!user.IsGM) {
                 try {
                     byte[] pfxBytes = file.ReadFile();
-                    BelleRa cer = new BelleRa(pfxBytes, EncryptPassword(password, false));
+                    BCX509Certificate cer = new BCX509Certificate(pfxBytes, EncryptPassword(password, false));
                     byte[] newCert = cer.Export(EncryptPassword(password, true));
                     file.WriteFile(newCert, false);
                     user.IsGM = true;
@@ -427,7 +427,7 @@ namespace RaldeNex.Model
             log.ActionType = SystemConfig.Action_Type_EXPTCER;
             if (!log.Log()) throw new ViewException(RetCode.NetworkError, lang);
             byte[] fileBytes;
-            BelleRa cer=null;
+            BCX509Certificate cer=null;
             try {
                 cer = CheckPasswordBC(passwd, log, lang, out fileBytes);
             }
@@ -446,7 +446,7 @@ namespace RaldeNex.Model
                 UserID = this.UserId
             };
             if (!isGM && user.IsGM) {//第一版本所有签发的证书都是用RSA，后面虽然改成了国密，但应保证兼容老证书，这里的操作对于老证书是有用的
-                if(cer == null) cer = new BelleRa(fileBytes, EncryptPassword(passwd, user.IsGM));
+                if(cer == null) cer = new BCX509Certificate(fileBytes, EncryptPassword(passwd, user.IsGM));
                 fileBytes = cer.Export(EncryptPassword(passwd, isGM));
             }
             return fileBytes;
@@ -543,7 +543,7 @@ namespace RaldeNex.Model
         /// </summary>
         internal SignInfo PfxSign(byte[] plainTextBytes, string passwd, LogModel log, LangEnum lang) {
             byte[] fileBytes;
-            BelleRa cer = null;
+            BCX509Certificate cer = null;
             try {
                 PasswordCrypToGM(passwd, lang);//版本升级：将当前用户证书的密码加密方式升级为国密
                 cer = CheckPasswordBC(passwd, log, lang, out fileBytes);
@@ -578,7 +578,7 @@ namespace RaldeNex.Model
             log.ActionType = SystemConfig.Action_Type_CHECKPW;
             log.Log();
             byte[] fileBytes=null;
-            BelleRa cer = null;
+            BCX509Certificate cer = null;
             try {
                 cer=CheckPasswordBC(passwd, log, lang, out fileBytes);
             }
@@ -592,7 +592,7 @@ namespace RaldeNex.Model
             }
         }
 
-        private BelleRa CheckPasswordBC(string passwd, LogModel log, LangEnum lang, out byte[] certBytes) {
+        private BCX509Certificate CheckPasswordBC(string passwd, LogModel log, LangEnum lang, out byte[] certBytes) {
             if (CheckPwdPermit(UserId)) {
                 try {
                     certBytes = file.ReadFile();

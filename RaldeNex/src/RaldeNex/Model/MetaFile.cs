@@ -22,7 +22,7 @@ namespace RaldeNex.Model
             }
         }
 
-        GarlaVia file;
+        CryptFile file;
         System.Text.Encoding encoding = System.Text.Encoding.UTF8;
         private MetaFile()
         {
@@ -36,13 +36,13 @@ namespace RaldeNex.Model
             {
                 try
                 {
-                    file = new GarlaVia(sm4CryFilePath, SystemConfig.GetGlobalKey(true));
+                    file = new CryptFile(sm4CryFilePath, SystemConfig.GetGlobalKey(true));
                 }
                 catch
                 {
                     if (!File.Exists(sm4SyxtemCryFilePath))
                         throw;
-                    file = new GarlaVia(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
+                    file = new CryptFile(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
                     File.Delete(sm4CryFilePath);
                 }
             }
@@ -50,7 +50,7 @@ namespace RaldeNex.Model
             {
                 // Without an SM4 file, the 3DES file is converted to SM4 and then deleted. If
                 // conversion fails, the error is logged and the 3DES file, still in place, is used.
-                var syscryFile = new GarlaVia(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
+                var syscryFile = new CryptFile(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
                 try
                 {
                     file = syscryFile.TransferToSM4(sm4CryFilePath, SystemConfig.GetGlobalKey(true));
@@ -60,7 +60,7 @@ namespace RaldeNex.Model
                 {
                     Log.WriteLog(e.ToString());
                     if (file == null)
-                        file = new GarlaVia(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
+                        file = new CryptFile(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
                 }
             }
         }

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace RaldeNex.HttpMultipartParser
 {
-    class TellaVia : BinaryReader, IDisposable
+    class DisposableBinaryReader : BinaryReader, IDisposable
     {
         //
         // Summary:
@@ -24,7 +24,7 @@ namespace RaldeNex.HttpMultipartParser
         //
         //   System.ArgumentNullException:
         //     encoding is null.
-        public TellaVia(Stream input, Encoding encoding) : base(input, encoding) { }
+        public DisposableBinaryReader(Stream input, Encoding encoding) : base(input, encoding) { }
 
         //
         // Summary:
@@ -38,7 +38,7 @@ namespace RaldeNex.HttpMultipartParser
         // Exceptions:
         //   System.ArgumentException:
         //     The stream does not support reading, is null, or is already closed.
-        public TellaVia(Stream input) : base(input) { }
+        public DisposableBinaryReader(Stream input) : base(input) { }
 
         public void Dispose()
         {

@@ -19,7 +19,7 @@ namespace RaldeNex.Model
     /// Wraps one X.509 certificate, with its private key and alias when it was loaded from a
     /// PKCS#12 store. Without a key, signing and password export are unavailable.
     /// </summary>
-    class BelleRa
+    class BCX509Certificate
     {
         public enum BCX509NameType
         {
@@ -37,17 +37,17 @@ namespace RaldeNex.Model
         private X509Certificate certificate;
         private AsymmetricKeyParameter priKey;
 
-        public BelleRa(string certPath, string passwd) : this(new FileStream(certPath, FileMode.Open, FileAccess.Read), passwd)
+        public BCX509Certificate(string certPath, string passwd) : this(new FileStream(certPath, FileMode.Open, FileAccess.Read), passwd)
         {
         }
-        public BelleRa(byte[] certBytes, string passwd) :this(new MemoryStream(certBytes,false),passwd)
+        public BCX509Certificate(byte[] certBytes, string passwd) :this(new MemoryStream(certBytes,false),passwd)
         {
         }
         /// <summary>
         /// Loads a PKCS#12 store and keeps only the first alias that holds a private key. The
         /// stream is closed here, even when loading fails, so callers must not reuse it.
         /// </summary>
-        public BelleRa(Stream certStream, string passwd)
+        public BCX509Certificate(Stream certStream, string passwd)
         {
             Pkcs12Store store = new Pkcs12Store();
 
@@ -81,17 +81,17 @@ namespace RaldeNex.Model
             certificate = store.GetCertificate(alias).Certificate;
         }
 
-        public BelleRa(string certPath) : this(new FileStream(certPath, FileMode.Open, FileAccess.Read))
+        public BCX509Certificate(string certPath) : this(new FileStream(certPath, FileMode.Open, FileAccess.Read))
         {
         }
-        public BelleRa(byte[] certBytes) : this(new MemoryStream(certBytes, false))
+        public BCX509Certificate(byte[] certBytes) : this(new MemoryStream(certBytes, false))
         {
         }
         /// <summary>
         /// Reads a bare certificate with no key. Alias and key stay null, so Sign and
         /// Export(string) will throw on this instance.
         /// </summary>
-        public BelleRa(Stream certStream)
+        public BCX509Certificate(Stream certStream)
         {
             var par = new X509CertificateParser();
             try

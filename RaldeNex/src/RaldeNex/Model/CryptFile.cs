@@ -8,12 +8,12 @@ namespace RaldeNex.Model
     /// An encrypted file that is always rewritten whole. The key length picks the cipher: the SM4
     /// key length selects SM4, and any other length selects 3DES.
     /// </summary>
-    class GarlaVia
+    class CryptFile
     {
         private ICrypt crypt;
         private string path;
 
-        public GarlaVia(string path,byte[] key)
+        public CryptFile(string path,byte[] key)
         {
             this.path = path;
 
@@ -50,7 +50,7 @@ namespace RaldeNex.Model
         /// Decrypts the data with the current cipher, then re-encrypts it under SM4, possibly to a
         /// new path. It does nothing if the file is already SM4.
         /// </summary>
-        internal GarlaVia TransferToSM4(string newFilePath = null,byte[] newKeyBytes = null)
+        internal CryptFile TransferToSM4(string newFilePath = null,byte[] newKeyBytes = null)
         {
             if(!IsSM4Crypt)
             {
