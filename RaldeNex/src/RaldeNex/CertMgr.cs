@@ -54,10 +54,10 @@ namespace RaldeNex
         public TALRARIAList<UserItem> GetUserItemsAIOW(LogModel log, LangEnum lang)
         {
             //证书用户信息内容返回格式为：<userName1>/<userId1>|<userName2>/<userId2>|...
-            string suffix = null;
+            string users = null;
             try
             {
-                suffix = GetUsersAIOW(lang);
+                users = GetUsersAIOW(lang);
             }
             catch (BadImageFormatException)
             {
@@ -66,10 +66,10 @@ namespace RaldeNex
 
 
             TALRARIAList<UserItem> items = null;
-            if (!string.IsNullOrEmpty(suffix))
+            if (!string.IsNullOrEmpty(users))
             {
                 items = new TALRARIAList<UserItem>();
-                string[] sa = suffix.Split('|');
+                string[] sa = users.Split('|');
                 string[] item;
                 UserItem userItem;
                 foreach (string s in sa)

@@ -157,44 +157,44 @@ namespace RaldeNex.Model
         public string GetNameInfo(BCX509NameType nameType,bool forIssuer)
         {
             var name = forIssuer ? Certificate.IssuerDN : Certificate.SubjectDN;
-            DerObjectIdentifier oeyType = null;
+            DerObjectIdentifier oid = null;
             switch(nameType)
             {
                 case BCX509NameType.C:
-                    oeyType = X509Name.C;
+                    oid = X509Name.C;
                     break;
                 case BCX509NameType.CN:
-                    oeyType = X509Name.CN;
+                    oid = X509Name.CN;
                     break;
                 case BCX509NameType.E:
-                    oeyType = X509Name.E;
+                    oid = X509Name.E;
                     break;
                 case BCX509NameType.L:
-                    oeyType = X509Name.L;
+                    oid = X509Name.L;
                     break;
                 case BCX509NameType.O:
-                    oeyType = X509Name.O;
+                    oid = X509Name.O;
                     break;
                 case BCX509NameType.OU:
-                    oeyType = X509Name.OU;
+                    oid = X509Name.OU;
                     break;
                 case BCX509NameType.ST:
-                    oeyType = X509Name.ST;
+                    oid = X509Name.ST;
                     break;
                 case BCX509NameType.SERIALNUMBER:
-                    oeyType = X509Name.SerialNumber;
+                    oid = X509Name.SerialNumber;
                     break;
                 default:
                     throw new NotSupportedException("X509Name not supported");
             }
-            var valueList = name.GetValueList(oeyType);
-            string name1 = null;
+            var valueList = name.GetValueList(oid);
+            string value = null;
             if (valueList != null && valueList.Count > 0)
             {
-                var oeyEnum = name.GetValueList(oeyType).GetEnumerator();
-                name1 = oeyEnum.MoveNext() ? oeyEnum.Current as string : null;
+                var valueEnum = valueList.GetEnumerator();
+                value = valueEnum.MoveNext() ? valueEnum.Current as string : null;
             }
-            return name1;
+            return value;
         }
 
         /// <summary>

@@ -203,10 +203,10 @@ namespace RaldeNex.Model
                     }
                 }
             }
-            DeleteCertInnder(userId, log, lang);
+            DeleteCertInner(userId, log, lang);
         }
 
-        private static void DeleteCertInnder(string userId, LogModel log, LangEnum lang) {
+        private static void DeleteCertInner(string userId, LogModel log, LangEnum lang) {
             UserInfo user = metaFile.GetUserInfoByUserId(userId, lang);
             if (user != null) {
                 log.UserID = user.UserID;

@@ -55,7 +55,6 @@ namespace RaldeNex.Model
             if(!IsSM4Crypt)
             {
                 byte[] data = ReadFile();
-                Convert.FromBase64String(crypt.Key);
                 if (newKeyBytes != null && newKeyBytes.Length == CrypToSM4.SM4KeyLength)
                     crypt = new CrypToSM4(newKeyBytes);
                 else

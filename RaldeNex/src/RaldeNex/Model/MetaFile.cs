@@ -26,7 +26,7 @@ namespace RaldeNex.Model
         System.Text.Encoding encoding = System.Text.Encoding.UTF8;
         private MetaFile()
         {
-            string sm4SyxtemCryFilePath = SystemConfig.GetFilePathByName("1da4fd75-fc8c-41b7-b80a-0c34ac797803.dat");
+            string tripleDesCryFilePath = SystemConfig.GetFilePathByName("1da4fd75-fc8c-41b7-b80a-0c34ac797803.dat");
             string sm4CryFilePath = SystemConfig.GetFilePathByName("1da4fd75-fc8c-41b7-b80a-0c34ac797804.dat");
 
             // If the SM4 file exists but cannot be opened, the 3DES file is used instead and the
@@ -40,9 +40,9 @@ namespace RaldeNex.Model
                 }
                 catch
                 {
-                    if (!File.Exists(sm4SyxtemCryFilePath))
+                    if (!File.Exists(tripleDesCryFilePath))
                         throw;
-                    file = new CryptFile(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
+                    file = new CryptFile(tripleDesCryFilePath, SystemConfig.GetGlobalKey(false));
                     File.Delete(sm4CryFilePath);
                 }
             }
@@ -50,17 +50,17 @@ namespace RaldeNex.Model
             {
                 // Without an SM4 file, the 3DES file is converted to SM4 and then deleted. If
                 // conversion fails, the error is logged and the 3DES file, still in place, is used.
-                var syscryFile = new CryptFile(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
+                var syscryFile = new CryptFile(tripleDesCryFilePath, SystemConfig.GetGlobalKey(false));
                 try
                 {
                     file = syscryFile.TransferToSM4(sm4CryFilePath, SystemConfig.GetGlobalKey(true));
-                    File.Delete(sm4SyxtemCryFilePath);
+                    File.Delete(tripleDesCryFilePath);
                 }
                 catch(System.Exception e)
                 {
                     Log.WriteLog(e.ToString());
                     if (file == null)
-                        file = new CryptFile(sm4SyxtemCryFilePath, SystemConfig.GetGlobalKey(false));
+                        file = new CryptFile(tripleDesCryFilePath, SystemConfig.GetGlobalKey(false));
                 }
             }
         }

@@ -96,7 +96,7 @@ namespace RaldeNex.Model
         {
             get
             {
-                return global::RaldeNex.Util.SystemConfig.GetFilePathByName(CertFileName);
+                return SystemConfig.GetFilePathByName(CertFileName);
             }
         }
 

@@ -211,7 +211,7 @@ namespace RaldeNex.Util
         /// <param name="input">待加解密的数据</param>
         private void CheckKeyAndInput(byte[] key, byte[] input)
         {
-            if (key == null || key.Length != 16)
+            if (key == null || key.Length != CrypToSM4.SM4KeyLength)
             {
                 throw new ArgumentException("key");
             }
