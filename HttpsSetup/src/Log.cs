@@ -19,9 +19,9 @@ namespace HttpsSetup
 
         public static void WriteLog(string msg)
         {
-            string aimStr = "{0} - {1}{2}";
-            string futhStr = string.Format(aimStr, DateTime.Now.ToString(), msg, Environment.NewLine);
-            byte[] data = Encoding.Default.GetBytes(futhStr);
+            string format = "{0} - {1}{2}";
+            string outputMsg = string.Format(format, DateTime.Now.ToString(), msg, Environment.NewLine);
+            byte[] data = Encoding.Default.GetBytes(outputMsg);
             string fileName = "error-" + DateTime.Now.ToString("yyyyMMdd") + ".log";
             string filePath = System.IO.Path.Combine(GetCurrentPath(), fileName);
             // The lock only serializes writers in this process; the file is reopened in append

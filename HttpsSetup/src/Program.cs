@@ -69,7 +69,7 @@ namespace HttpsSetup
         /// </summary>
         static void SetRegistryValue(RegistryKey root, string subKey, Dictionary<string, object> keyValPairs, RegistryValueKind valueKind)
         {
-            if (!IsExit(root, subKey))
+            if (!IsExist(root, subKey))
             {
                 root.CreateSubKey(subKey).Close();
             }
@@ -84,7 +84,7 @@ namespace HttpsSetup
         }
         static void SetRegistryValue(RegistryKey root, string subKey, Dictionary<string, string> keyValPairs)
         {
-            if (!IsExit(root, subKey))
+            if (!IsExist(root, subKey))
             {
                 root.CreateSubKey(subKey).Close();
             }
@@ -97,16 +97,16 @@ namespace HttpsSetup
                 }
             }
         }
-        static bool IsExit(RegistryKey root, string subKey)
+        static bool IsExist(RegistryKey root, string subKey)
         {
-            bool exit = false;
+            bool exist = false;
             RegistryKey rkey = root.OpenSubKey(subKey);
             if (rkey != null)
             {
                 rkey.Close();
-                exit = true;
+                exist = true;
             }
-            return exit;
+            return exist;
         }
         /// <summary>
         /// Passing false means a missing subkey is not an error; a subkey that still has children
@@ -125,7 +125,7 @@ namespace HttpsSetup
 
             // Values are copied from the current user's hive to the default user's hive so
             // accounts without their own copy can read them.
-            if (IsExit(Registry.CurrentUser, sourceSubKey))
+            if (IsExist(Registry.CurrentUser, sourceSubKey))
             {
                 string globalKey = "Global Key";
                 string instPath = "Install Path";
@@ -144,7 +144,7 @@ namespace HttpsSetup
             // On a 64-bit system the 32-bit system folder is SysWOW64, so the library goes there;
             // otherwise System32.
             string sysSubPath = Is64Op() ? "SysWOW64" : "System32";
-            string aiowPath = System.IO.Path.Combine(windir, sysSubPath); ;
+            string aiowPath = System.IO.Path.Combine(windir, sysSubPath);
             string aiowDll = "AIOW.dll";
             string aiowDllFullName = System.IO.Path.Combine(aiowPath, aiowDll);
             // The library is only replaced when one is already installed; a fresh copy is never
@@ -188,8 +188,8 @@ namespace HttpsSetup
 
         static void AIOWUnInstall()
         {
-            string ECKeyCenterKey = @".DEFAULT\Software\BELBERIA\AIOW";
-            DelRegistry(Registry.Users, ECKeyCenterKey);
+            string targetSubKey = @".DEFAULT\Software\BELBERIA\AIOW";
+            DelRegistry(Registry.Users, targetSubKey);
         }
 
         static void ImportCertificate()
@@ -202,20 +202,20 @@ namespace HttpsSetup
             string pfxPassword = "<pfx-password>";
             // MachineKeySet and PersistKeySet keep the private key in the machine store after this
             // process exits, which the HTTP binding needs.
-            X509Certificate2 rootFlag1 = new X509Certificate2(pfxFilePath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            X509Certificate2 serverCert = new X509Certificate2(pfxFilePath, pfxPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
-            X509Store rootStore1 = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            rootStore1.Open(OpenFlags.ReadWrite);
-            rootStore1.Add(rootFlag1);
-            rootStore1.Close();
+            X509Store myStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            myStore.Open(OpenFlags.ReadWrite);
+            myStore.Add(serverCert);
+            myStore.Close();
 
 
             string rootFilePath = curPath + @"\Root.cer";
-            X509Certificate2 rootFlag = new X509Certificate2(rootFilePath);
+            X509Certificate2 rootCert = new X509Certificate2(rootFilePath);
 
             X509Store rootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             rootStore.Open(OpenFlags.ReadWrite);
-            rootStore.Add(rootFlag);
+            rootStore.Add(rootCert);
             rootStore.Close();
         }
 
@@ -225,19 +225,19 @@ namespace HttpsSetup
         /// </summary>
         static void RemoveCertificate()
         {
-            X509Store zhCert = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            zhCert.Open(OpenFlags.ReadWrite);
+            X509Store myStore = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            myStore.Open(OpenFlags.ReadWrite);
             // Removing while enumerating needs a snapshot: on .NET Certificates is one, on Mono it
             // is the live store, so a copy is enumerated.
-            foreach (var item in zhCert.Certificates.Cast<X509Certificate2>().ToList())
+            foreach (var item in myStore.Certificates.Cast<X509Certificate2>().ToList())
             {
                 if (item.Thumbprint.ToUpper() == "4838F43F49D0566D3BE2F9FC0108605775593C7A"
-                    || item.Thumbprint.ToUpper() == "B41BF8BECAEE7F22A15B031A19500CADF21862EF")
+                    || item.Thumbprint.ToUpper() == certHash.ToUpper())
                 {
-                    zhCert.Remove(item);
+                    myStore.Remove(item);
                 }
             }
-            zhCert.Close();
+            myStore.Close();
 
 
             X509Store rootStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
